@@ -38,6 +38,15 @@ namespace Updater.Tests
             Assert.NotEqual(new SecureNameValuePair("a", Secure("abc")), new SecureNameValuePair("b", Secure("abc")));
         }
 
+        [Fact]
+        public void ResourcesComeFromUpdaterResourcesAndFallBackToTheSharedLibrary()
+        {
+            Assert.True(System.IO.File.Exists(Path.Combine(TestEnvironment.Build, "UpdaterResources.dll")));
+            Assert.Equal("Network Updater", MatroxCommon.GetResourceString("NetworkUpdaterTitle"));
+            Assert.Null(MatroxCommon.Resources.GetString("Compatible"));
+            Assert.Equal("Up to date", MatroxCommon.GetResourceString("Compatible"));
+        }
+
         private static SecureString Secure(string text)
         {
             SecureString secure = new SecureString();

@@ -4,6 +4,7 @@ using System.Linq;
 using System.Windows.Forms;
 using System.Drawing;
 using System.Threading;
+using Matrox;
 using System.Reflection;
 using log4net;
 
