@@ -87,13 +87,7 @@ namespace Updater.Tests
         {
             using (new StandInDevice("127.0.0.23"))
             {
-                ProcessStartInfo start = new ProcessStartInfo("mono", Path.Combine(TestEnvironment.Build, "UpdaterConsole.exe") + " -a=127.0.0.23 -rt")
-                {
-                    WorkingDirectory = TestEnvironment.Build,
-                    UseShellExecute = false,
-                    RedirectStandardOutput = true,
-                };
-                using (Process console = Process.Start(start))
+                using (Process console = TestEnvironment.Start("mono", TestEnvironment.ConsoleArguments("-a=127.0.0.23 -rt"), TestEnvironment.Build))
                 {
                     string line;
                     while ((line = console.StandardOutput.ReadLine()) != null && !line.Contains("PASS: Device rebooted 1 time."))

@@ -41,7 +41,7 @@ namespace Updater.Tests
         [Fact]
         public void ResourcesComeFromUpdaterResourcesAndFallBackToTheSharedLibrary()
         {
-            Assert.True(System.IO.File.Exists(Path.Combine(TestEnvironment.Build, "UpdaterResources.dll")));
+            Assert.True(File.Exists(Path.Combine(TestEnvironment.Build, "UpdaterResources.dll")));
             Assert.Equal("Network Updater", MatroxCommon.GetResourceString("NetworkUpdaterTitle"));
             Assert.Null(MatroxCommon.Resources.GetString("Compatible"));
             Assert.Equal("Up to date", MatroxCommon.GetResourceString("Compatible"));

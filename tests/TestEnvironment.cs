@@ -24,8 +24,7 @@ namespace Updater.Tests
 
         public static Tuple<int, string> Run(string program, string arguments, string directory)
         {
-            ProcessStartInfo start = new ProcessStartInfo(program, arguments) { WorkingDirectory = directory, UseShellExecute = false, RedirectStandardOutput = true };
-            using (Process process = Process.Start(start))
+            using (Process process = Start(program, arguments, directory))
             {
                 string output = process.StandardOutput.ReadToEnd();
                 process.WaitForExit();
@@ -33,9 +32,19 @@ namespace Updater.Tests
             }
         }
 
+        public static Process Start(string program, string arguments, string directory)
+        {
+            return Process.Start(new ProcessStartInfo(program, arguments) { WorkingDirectory = directory, UseShellExecute = false, RedirectStandardOutput = true });
+        }
+
+        public static string ConsoleArguments(string arguments)
+        {
+            return Path.Combine(Build, "UpdaterConsole.exe") + " " + arguments;
+        }
+
         public static Tuple<int, string> RunConsole(string arguments, string directory = null)
         {
-            return Run("mono", Path.Combine(Build, "UpdaterConsole.exe") + " " + arguments, directory ?? Build);
+            return Run("mono", ConsoleArguments(arguments), directory ?? Build);
         }
     }
 
