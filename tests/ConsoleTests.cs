@@ -52,6 +52,7 @@ namespace Updater.Tests
         [InlineData("--api 2 --min-api 2", "-a=127.0.0.24", 8, "Device is incompatible with this version of updater software.")]
         [InlineData("--lock other-host --main firmware=1.0.0", "-a=127.0.0.24", 2, "Device is locked by another instance of updater software.")]
         [InlineData("--no-updates", "-a=127.0.0.24", 3, "You don't have permission to update this device.")]
+        [InlineData("--lock other-host --main firmware=1.0.0", "-com=1 -a=127.0.0.24", 2, "Device is locked by another instance of updater software.")]
         [InlineData(null, "-v", 1, "Usage:")]
         public void ErrorStatusesGiveTheirExitCodes(string deviceOptions, string arguments, int exitCode, string message)
         {
@@ -99,6 +100,7 @@ namespace Updater.Tests
                     Assert.True(new UpdaterCore("127.0.0.23", null).Reboot(true));
                     Assert.Contains("FAIL: Device rebooted into recovery mode.", console.StandardOutput.ReadToEnd());
                     console.WaitForExit();
+                    Assert.Equal(8, console.ExitCode);
                 }
             }
         }

@@ -148,5 +148,38 @@ namespace Updater.Tests
             Assert.Equal("2.0.0", form.progressTracker.FindItem("SN0041").Version);
             WaitFor(() => OnUiThread(() => form.overallProgressBar.Value) == 33);
         }
+
+        [Fact]
+        public void F_SortsAnAddressThatIsNotDottedNumbersFirst()
+        {
+            Add("localhost");
+            WaitFor(() => form.progressTracker.FindItemByIdentifier("localhost"));
+            SortBy(ProgressTracker.SortByCriteria.Name);
+            SortBy(ProgressTracker.SortByCriteria.Address);
+            Assert.Equal(new[] { "localhost", "127.0.0.40", "127.0.0.41", "127.0.0.42" }, ListedAddresses());
+        }
+
+        [Fact]
+        public void G_AWorkerAddingOrClearingDoesNotHoldTheListWhileWaitingForTheWindow()
+        {
+            UpdaterCore device = new UpdaterCore("127.0.0.43", null);
+            Assert.True(LookUpWhileAWorkerRuns(() => form.progressTracker.AddItem("127.0.0.43", device), "127.0.0.43"));
+            Assert.False(LookUpWhileAWorkerRuns(form.progressTracker.Clear, "127.0.0.43"));
+        }
+
+        /// <summary>
+        /// The window starts the work on a worker and, while that runs, looks the address up.
+        /// </summary>
+        private bool LookUpWhileAWorkerRuns(Action work, string address)
+        {
+            IAsyncResult lookUp = form.BeginInvoke(new Func<bool>(() =>
+            {
+                new Thread(() => work()).Start();
+                Thread.Sleep(1000);
+                return form.progressTracker.FindItemByAddress(address);
+            }));
+            Assert.True(lookUp.AsyncWaitHandle.WaitOne(TimeSpan.FromSeconds(10)), "deadlocked");
+            return (bool)form.EndInvoke(lookUp);
+        }
     }
 }

@@ -144,8 +144,8 @@ namespace Updater
                 NetFwTypeLib.INetFwPolicy2 firewallPolicy = (NetFwTypeLib.INetFwPolicy2)Activator.CreateInstance(Type.GetTypeFromProgID(FirewallManager.FirewallPolicyProgId));
                 if (firewallPolicy != null)
                 {
-                    // Sets no protocol, direction or application, so the port applies with the
-                    // rule object's defaults.
+                    // Sets TCP, since a rule for any protocol takes no ports; direction and
+                    // application keep the rule object's defaults.
                     var matroxSsdpSrvInRule =
                         (NetFwTypeLib.INetFwRule)
 #pragma warning disable 618
@@ -157,6 +157,7 @@ namespace Updater
                         matroxSsdpSrvInRule.Action = NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
                         matroxSsdpSrvInRule.Name = title;
                         matroxSsdpSrvInRule.Description = description;
+                        matroxSsdpSrvInRule.Protocol = (int)NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
                         matroxSsdpSrvInRule.LocalPorts = portNumber.ToString(CultureInfo.InvariantCulture);
                         matroxSsdpSrvInRule.Enabled = true;
                         matroxSsdpSrvInRule.InterfaceTypes = "All";

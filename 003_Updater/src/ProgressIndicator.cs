@@ -22,6 +22,8 @@ namespace Updater
 		private const int PBM_SETSTATE    = (0x0400 + 16);
 
 		private ProgressBar progressBar;
+		// The last value posted, which the bar shows once the queued updates have run.
+		private int postedValue;
 
 		// Custom constructor.
 		public ProgressIndicator(ProgressBar bar)
@@ -57,9 +59,9 @@ namespace Updater
 
 			set
 			{
-				// Skips posting when the value is unchanged, which avoids flooding the UI thread
-				// with redundant refreshes.
-				if (value != progressBar.Value)
+				// Skips posting when the value is the last one posted, which avoids flooding the
+				// UI thread with redundant refreshes.
+				if (value != postedValue)
 				{
 					try
 					{
@@ -70,6 +72,7 @@ namespace Updater
 						// updater, causing the event to time out, leaving the device
 						// in a bad state.
 						progressBar.BeginInvoke(new MethodInvoker(() => { SetProgressBarValue(value); }));
+						postedValue = value;
 					}
 					catch (Exception exception)
 					{

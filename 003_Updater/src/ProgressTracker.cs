@@ -221,9 +221,9 @@ namespace Updater
 			deviceProgressIndicatorControlList.Clear();
 			try
 			{
-                // Invoke blocks until the panel is cleared while the write lock is held, so the UI
-                // thread must not be waiting on this lock at the same time.
-                parentForm.Invoke(new MethodInvoker(() => { progressListContainer.Controls.Clear(); }));
+                // BeginInvoke queues the panel's clearing in the list's order without waiting for
+                // the UI thread, which may itself be waiting on this lock.
+                parentForm.BeginInvoke(new MethodInvoker(() => { progressListContainer.Controls.Clear(); }));
 			}
 			catch (Exception exception)
 			{
@@ -234,6 +234,8 @@ namespace Updater
 
         public void SortItems(SortByCriteria criteria)
         {
+            // The list is read and rebuilt under the write lock, so no worker changes it meanwhile.
+            deviceProgressIndicatorControlListLocker.EnterWriteLock();
             // Zero or one item needs no reordering.
             if (this.deviceProgressIndicatorControlList.Count > 1)
             {
@@ -278,23 +280,23 @@ namespace Updater
                     }
                     if (criteria == SortByCriteria.Address)
                     {
-                        // Special case sorting using Version objects
-                        stringsToSort = (from arg in (from arg in stringsToSort select Version.Parse(arg)) orderby arg select arg).Select(arg => arg.ToString()).ToList<string>();
+                        // Special case sorting using Version objects; an address that is missing or
+                        // not in dotted numbers has none and sorts first.
+                        stringsToSort = (from arg in stringsToSort orderby (Version.TryParse(arg, out Version version) ? version : null) select arg).ToList<string>();
                     }
                     else
                     {
                         stringsToSort.Sort();
                     }
-                    // Each sorted key takes the first control with that key, so two controls
-                    // sharing an address or identifier both resolve to the first and the other is
-                    // dropped.
+                    // Each sorted key takes the first control with that key not yet taken, so two
+                    // controls sharing an address are both kept.
                     foreach (string identifier in stringsToSort)
                     {
                         foreach (DeviceProgressIndicatorControl control in this.deviceProgressIndicatorControlList)
                         {
                             if (criteria == SortByCriteria.Address)
                             {
-                                if (control.Address == identifier)
+                                if ((control.Address == identifier) && !sortedList.Contains(control))
                                 {
                                     sortedList.Add(control);
                                     break;
@@ -357,7 +359,6 @@ namespace Updater
                 }
 
                 // Create a new container
-                deviceProgressIndicatorControlListLocker.EnterWriteLock();
                 this.progressListContainer.Controls.Clear();
                 this.deviceProgressIndicatorControlList.Clear();
                 foreach (DeviceProgressIndicatorControl control in sortedList)
@@ -365,8 +366,8 @@ namespace Updater
                     this.deviceProgressIndicatorControlList.Add(control);
                     this.progressListContainer.Controls.Add(control);
                 }
-                deviceProgressIndicatorControlListLocker.ExitWriteLock();
             }
+            deviceProgressIndicatorControlListLocker.ExitWriteLock();
         }
 
 		public void Update()
@@ -388,22 +389,29 @@ namespace Updater
 					DeviceProgressIndicatorControl targetProgressIndicatorControl = null;
 
 	                deviceProgressIndicatorControlListLocker.EnterReadLock();
-					foreach (DeviceProgressIndicatorControl deviceProgressIndicatorControl in deviceProgressIndicatorControlList)
+					try
 					{
-						if (deviceProgressIndicatorControl.Identifier == identifier)
+						foreach (DeviceProgressIndicatorControl deviceProgressIndicatorControl in deviceProgressIndicatorControlList)
 						{
-							targetProgressIndicatorControl = deviceProgressIndicatorControl;
+							if (deviceProgressIndicatorControl.Identifier == identifier)
+							{
+								targetProgressIndicatorControl = deviceProgressIndicatorControl;
+							}
+							// Don't use the target if already set
+							else
+							{
+								// The target's stored value is left out here and its new value is
+								// added below, so the average uses the fresh figure.
+								devicePercentComplete += deviceProgressIndicatorControl.ProgressIndicator.PercentComplete;
+							}
 						}
-						// Don't use the target if already set
-						else
-						{
-							// The target's stored value is left out here and its new value is
-							// added below, so the average uses the fresh figure.
-							devicePercentComplete += deviceProgressIndicatorControl.ProgressIndicator.PercentComplete;
-						}
+						numberOfDevices = deviceProgressIndicatorControlList.Count;
 					}
-					numberOfDevices = deviceProgressIndicatorControlList.Count;
-	                deviceProgressIndicatorControlListLocker.ExitReadLock();
+					finally
+					{
+						// Released even when a control's indicator is not there yet and the sum throws.
+						deviceProgressIndicatorControlListLocker.ExitReadLock();
+					}
 
 
 					if (targetProgressIndicatorControl != null)
@@ -484,8 +492,9 @@ namespace Updater
             deviceProgressIndicatorControlList.Add(newControl);
 			try
 			{
-                // Invoke waits for the UI thread to add the control while the write lock is held.
-                parentForm.Invoke((MethodInvoker)delegate { progressListContainer.Controls.Add(newControl); } );
+                // BeginInvoke queues the add in the list's order without waiting for the UI thread,
+                // which may itself be waiting on this lock.
+                parentForm.BeginInvoke((MethodInvoker)delegate { progressListContainer.Controls.Add(newControl); } );
 			}
 			catch (Exception exception)
 			{

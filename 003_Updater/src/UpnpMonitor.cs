@@ -12,8 +12,8 @@ namespace Updater
 
     /// <summary>
     /// Finds devices through the SSDP service and reports each one to the delegate on its own
-    /// thread. If SSDP is not running at construction, a watcher thread creates the finder later,
-    /// and a Start call made before then is replayed.
+    /// thread. If SSDP is not running at construction, or the finder cannot be created then, a
+    /// watcher thread creates the finder later, and a Start call made before then is replayed.
     /// </summary>
     internal class UpnpMonitor : IDisposable, UPNPLib.IUPnPDeviceFinderCallback
     {
@@ -78,8 +78,8 @@ namespace Updater
             {
                 try
                 {
-                    // If this throws, the finder stays null and no watcher thread is started, so
-                    // Start only records the request and discovery never begins for this instance.
+                    // If this throws without a finder, the watcher thread below creates it later,
+                    // and Start meanwhile only records the request.
                     this.upnpDeviceFinder =
                         (UPNPLib.UPnPDeviceFinder)
                         Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("E2085F28-FEB7-404A-B8E7-E659BDEAAA02")));
@@ -94,9 +94,11 @@ namespace Updater
                 catch (Exception)
                 {
                     // SSDP Service did not start correctly, usually happens when the Network cable is unplugged
+                    isSsdpRunning = this.upnpDeviceFinder != null;
                 }
             }
-            else
+
+            if (!isSsdpRunning)
             {
                 // Start a separate thread that will wait for the service to start.
                 this.ssdpWatchThread =
@@ -199,7 +201,7 @@ namespace Updater
             bool exitWait = false;
             using (var serviceController = new ServiceController(SsdpServiceName))
             {
-                // Polls once per second until the service is running or the exit handle is set.
+                // Polls once per second until the finder is created or the exit handle is set.
                 while (!exitWait)
                 {
                     serviceController.Refresh();
@@ -210,24 +212,27 @@ namespace Updater
                         // the finder already set.
                         lock (this.startStopSyncLock)
                         {
-                            this.upnpDeviceFinder =
-                                (UPNPLib.UPnPDeviceFinder)
-                                Activator.CreateInstance(
-                                    Marshal.GetTypeFromCLSID(new Guid("E2085F28-FEB7-404A-B8E7-E659BDEAAA02")));
-
-                            // Start SSDP monitoring in synchronized fashion.
-                            if (this.isStartRequested)
+                            try
                             {
-                                this.InternalStart();
+                                this.upnpDeviceFinder =
+                                    (UPNPLib.UPnPDeviceFinder)
+                                    Activator.CreateInstance(
+                                        Marshal.GetTypeFromCLSID(new Guid("E2085F28-FEB7-404A-B8E7-E659BDEAAA02")));
+
+                                // Start SSDP monitoring in synchronized fashion.
+                                if (this.isStartRequested)
+                                {
+                                    this.InternalStart();
+                                }
+                            }
+                            catch (Exception)
+                            {
+                                // The same failure as in the constructor; tried again a second later.
                             }
                         }
+                    }
 
-                        exitWait = true;
-                    }
-                    else
-                    {
-                        exitWait = this.exitSsdpWatchWaitHandle.WaitOne(TimeSpan.FromSeconds(1));
-                    }
+                    exitWait = (this.upnpDeviceFinder != null) || this.exitSsdpWatchWaitHandle.WaitOne(TimeSpan.FromSeconds(1));
                 }
             }
         }

@@ -78,7 +78,8 @@ namespace Updater
                                         // Opening the port happens while arguments are parsed, so
                                         // the recovery reboot completes before the address is
                                         // checked; any exception, such as a missing port, is
-                                        // swallowed by the catch around the loop.
+                                        // swallowed by the catch around the loop, which drops a
+                                        // port that did not open.
                                         portDebugger = new SerialPort("COM" + iComPort.ToString());
                                         portDebugger.BaudRate = 115200;
                                         portDebugger.Open();
@@ -193,7 +194,13 @@ namespace Updater
                         }
                     }
                 }
-                catch { }
+                catch
+                {
+                    if ((portDebugger != null) && !portDebugger.IsOpen)
+                    {
+                        portDebugger = null;
+                    }
+                }
             }
 
             // A missing address always shows usage and returns 1, whatever else was given.
@@ -313,6 +320,7 @@ namespace Updater
                                     else if (timeElapsed.TotalSeconds > 600)    // no contact 10 minutes after reboot, bail out.
                                     {
                                         LogMessage(-1, "FAIL: Device cannot be contacted 10 minutes after reboot.");
+                                        exitCode = 6;
                                         break;
                                     }
                                 }
@@ -327,6 +335,7 @@ namespace Updater
                                     if (updater.GoldenBoot)
                                     {
                                         LogMessage(-1, "FAIL: Device rebooted into recovery mode.");
+                                        exitCode = 8;
                                         break; // device went into maintenance mode, something went wrong with a normal reboot, we'll treat it as a fail.
                                     }
                                     else
@@ -347,6 +356,7 @@ namespace Updater
                             else
                             {
                                 LogMessage(-1, "FAIL: Device did not respond to its reboot request.");
+                                exitCode = 6;
                                 break;  // device didn't respond to reboot
                             }
                         }
@@ -355,6 +365,7 @@ namespace Updater
                 catch (Exception exc)
                 {
                     LogMessage(-1, exc.Message);
+                    exitCode = 8;
                 }
 
                 if (portDebugger != null)
