@@ -34,44 +34,44 @@ namespace Updater
                     // are matched by prefix, so "-addr=x" also sets the address.
                     if (args[i].StartsWith("/") || args[i].StartsWith("-"))
                     {
-                        string args2 = null;
+                        string option = null;
                         if (args[i].StartsWith("--"))
                         {
-                            args2 = args[i].Substring(2);
+                            option = args[i].Substring(2);
                         }
                         else
                         {
-                            args2 = args[i].Substring(1);
+                            option = args[i].Substring(1);
                         }
-                        string[] argValue = args2.Split('=');
+                        string[] nameAndValue = option.Split('=');
                         // Options carrying a value ("name=value") are handled here; bare switches
                         // go to the branches further down.
-                        if (argValue.Length > 1)
+                        if (nameAndValue.Length > 1)
                         {
-                            string newString = argValue[0].ToLower();
-                            if (newString.StartsWith("a"))
+                            string optionName = nameAndValue[0].ToLower();
+                            if (optionName.StartsWith("a"))
                             {
-                                address = argValue[1];
+                                address = nameAndValue[1];
                             }
-                            else if (newString.StartsWith("u"))
+                            else if (optionName.StartsWith("u"))
                             {
-                                if (argValue[1].ToLower().StartsWith("a"))
+                                if (nameAndValue[1].ToLower().StartsWith("a"))
                                 {
                                     UpdaterCore.UpdateAllMainComponents = true;
                                     UpdaterCore.UpdateAllGoldenComponents = true;
                                 }
                             }
-                            else if (newString.StartsWith("rt"))
+                            else if (optionName.StartsWith("rt"))
                             {
                                 performRebootTest = true;
                                 // A value that doesn't parse leaves the delay at 0, meaning no
                                 // pause between reboots.
-                                int.TryParse(argValue[1], out rebootDelay);
+                                int.TryParse(nameAndValue[1], out rebootDelay);
                             }
-                            else if (newString.StartsWith("com"))
+                            else if (optionName.StartsWith("com"))
                             {
                                 int iComPort = 0;
-                                if (int.TryParse(argValue[1], out iComPort))
+                                if (int.TryParse(nameAndValue[1], out iComPort))
                                 {
                                     if (iComPort > 0)
                                     {
@@ -171,24 +171,24 @@ namespace Updater
                                 }
                             }
                         }
-                        else if (args2 == "?" || args2.StartsWith("h"))
+                        else if (option == "?" || option.StartsWith("h"))
                         {
                             showUsage = true;
                         }
-                        else if (args2.StartsWith("i"))
+                        else if (option.StartsWith("i"))
                         {
                             interactive = true;
                         }
-                        else if (args2.StartsWith("v"))
+                        else if (option.StartsWith("v"))
                         {
                             UpdaterCore.VerboseLogging = true;
                         }
-                        else if (args2.StartsWith("rt"))
+                        else if (option.StartsWith("rt"))
                         {
                             performRebootTest = true;
                         }
                         // look for extralogging switch
-                        else if (args2.StartsWith("extralogging"))
+                        else if (option.StartsWith("extralogging"))
                         {
                             UpdaterCore.VerboseLogging = true;
                         }
