@@ -31,50 +31,50 @@ namespace Updater
                 if (firewallPolicy != null)
                 {
                     // Create SSDP firewall rule for incoming discovery requests.
-                    var ssdpInRule = (NetFwTypeLib.INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID(FirewallManager.FirewallRuleProgId));
-                    if (ssdpInRule != null)
+                    var ssdpRule = (NetFwTypeLib.INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID(FirewallManager.FirewallRuleProgId));
+                    if (ssdpRule != null)
                     {
-                        ssdpInRule.Action = NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
-                        ssdpInRule.Grouping = applicationTitle;
-                        ssdpInRule.Name = applicationTitle + " (SSDP-in)";
-                        ssdpInRule.Description = string.Format(CultureInfo.InvariantCulture, ssdpRuleDescription, applicationTitle);
+                        ssdpRule.Action = NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
+                        ssdpRule.Grouping = applicationTitle;
+                        ssdpRule.Name = applicationTitle + " (SSDP-in)";
+                        ssdpRule.Description = string.Format(CultureInfo.InvariantCulture, ssdpRuleDescription, applicationTitle);
                         // Ties the rule to the SSDP service inside svchost rather than to this
                         // executable, because discovery traffic passes through that service.
-                        ssdpInRule.ApplicationName = @"%systemroot%\system32\svchost.exe";
-                        ssdpInRule.serviceName = "ssdpsrv";
-                        ssdpInRule.Direction = NetFwTypeLib.NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN;
-                        ssdpInRule.Enabled = true;
-                        ssdpInRule.InterfaceTypes = "All";
-                        ssdpInRule.Protocol = (int)NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP;
-                        ssdpInRule.LocalPorts = "1900";
+                        ssdpRule.ApplicationName = @"%systemroot%\system32\svchost.exe";
+                        ssdpRule.serviceName = "ssdpsrv";
+                        ssdpRule.Direction = NetFwTypeLib.NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_IN;
+                        ssdpRule.Enabled = true;
+                        ssdpRule.InterfaceTypes = "All";
+                        ssdpRule.Protocol = (int)NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP;
+                        ssdpRule.LocalPorts = "1900";
                         // int.MaxValue sets every profile bit, so the rule applies in domain,
                         // private and public profiles.
-                        ssdpInRule.Profiles = int.MaxValue;
-                        if (!FirewallManager.IsRuleAlreadyPresent(firewallPolicy, ssdpInRule))
+                        ssdpRule.Profiles = int.MaxValue;
+                        if (!FirewallManager.IsRuleAlreadyPresent(firewallPolicy, ssdpRule))
                         {
-                            firewallPolicy.Rules.Add(ssdpInRule);
+                            firewallPolicy.Rules.Add(ssdpRule);
                         }
                     }
 
                     // Create SSDP firewall rule for outgoing discovery requests.
-                    ssdpInRule = (NetFwTypeLib.INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID(FirewallManager.FirewallRuleProgId));
-                    if (ssdpInRule != null)
+                    ssdpRule = (NetFwTypeLib.INetFwRule)Activator.CreateInstance(Type.GetTypeFromProgID(FirewallManager.FirewallRuleProgId));
+                    if (ssdpRule != null)
                     {
-                        ssdpInRule.Action = NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
-                        ssdpInRule.Grouping = applicationTitle;
-                        ssdpInRule.Name = applicationTitle + " (SSDP-out)";
-                        ssdpInRule.Description = string.Format(CultureInfo.InvariantCulture, ssdpRuleDescription, applicationTitle);
-                        ssdpInRule.ApplicationName = @"%systemroot%\system32\svchost.exe";
-                        ssdpInRule.serviceName = "ssdpsrv";
-                        ssdpInRule.Direction = NetFwTypeLib.NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_OUT;
-                        ssdpInRule.Enabled = true;
-                        ssdpInRule.InterfaceTypes = "All";
-                        ssdpInRule.Protocol = (int)NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP;
-                        ssdpInRule.RemotePorts = "1900";
-                        ssdpInRule.Profiles = int.MaxValue;
-                        if (!FirewallManager.IsRuleAlreadyPresent(firewallPolicy, ssdpInRule))
+                        ssdpRule.Action = NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
+                        ssdpRule.Grouping = applicationTitle;
+                        ssdpRule.Name = applicationTitle + " (SSDP-out)";
+                        ssdpRule.Description = string.Format(CultureInfo.InvariantCulture, ssdpRuleDescription, applicationTitle);
+                        ssdpRule.ApplicationName = @"%systemroot%\system32\svchost.exe";
+                        ssdpRule.serviceName = "ssdpsrv";
+                        ssdpRule.Direction = NetFwTypeLib.NET_FW_RULE_DIRECTION_.NET_FW_RULE_DIR_OUT;
+                        ssdpRule.Enabled = true;
+                        ssdpRule.InterfaceTypes = "All";
+                        ssdpRule.Protocol = (int)NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_UDP;
+                        ssdpRule.RemotePorts = "1900";
+                        ssdpRule.Profiles = int.MaxValue;
+                        if (!FirewallManager.IsRuleAlreadyPresent(firewallPolicy, ssdpRule))
                         {
-                            firewallPolicy.Rules.Add(ssdpInRule);
+                            firewallPolicy.Rules.Add(ssdpRule);
                         }
                     }
 
@@ -118,8 +118,6 @@ namespace Updater
         /// </summary>
         public static void DeauthorizeApplication(string applicationPath) {
             string applicationTitle = FirewallManager.GetResource("NetworkUpdaterTitle");
-            string ssdpRuleDescription = FirewallManager.GetResource("SsdpFirewallRuleDescription");
-            string httpsRuleDescription = FirewallManager.GetResource("HttpsFirewallRuleDescription");
 
             FirewallManager.Log.Info("Creating firewall rules...");
             try
@@ -146,24 +144,24 @@ namespace Updater
                 {
                     // Sets TCP, since a rule for any protocol takes no ports; direction and
                     // application keep the rule object's defaults.
-                    var matroxSsdpSrvInRule =
+                    var openPortRule =
                         (NetFwTypeLib.INetFwRule)
 #pragma warning disable 618
                         Activator.CreateInstance(Type.GetTypeFromProgID(FirewallManager.FirewallRuleProgId));
 #pragma warning restore 618
 
-                    if (matroxSsdpSrvInRule != null)
+                    if (openPortRule != null)
                     {
-                        matroxSsdpSrvInRule.Action = NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
-                        matroxSsdpSrvInRule.Name = title;
-                        matroxSsdpSrvInRule.Description = description;
-                        matroxSsdpSrvInRule.Protocol = (int)NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
-                        matroxSsdpSrvInRule.LocalPorts = portNumber.ToString(CultureInfo.InvariantCulture);
-                        matroxSsdpSrvInRule.Enabled = true;
-                        matroxSsdpSrvInRule.InterfaceTypes = "All";
-                        if (!FirewallManager.IsRuleAlreadyPresent(firewallPolicy, matroxSsdpSrvInRule))
+                        openPortRule.Action = NetFwTypeLib.NET_FW_ACTION_.NET_FW_ACTION_ALLOW;
+                        openPortRule.Name = title;
+                        openPortRule.Description = description;
+                        openPortRule.Protocol = (int)NetFwTypeLib.NET_FW_IP_PROTOCOL_.NET_FW_IP_PROTOCOL_TCP;
+                        openPortRule.LocalPorts = portNumber.ToString(CultureInfo.InvariantCulture);
+                        openPortRule.Enabled = true;
+                        openPortRule.InterfaceTypes = "All";
+                        if (!FirewallManager.IsRuleAlreadyPresent(firewallPolicy, openPortRule))
                         {
-                            firewallPolicy.Rules.Add(matroxSsdpSrvInRule);
+                            firewallPolicy.Rules.Add(openPortRule);
                         }
                         // Returns true even when an existing rule with the same name made the add
                         // unnecessary.
