@@ -83,12 +83,12 @@ namespace Updater
                     this.upnpDeviceFinder =
                         (UPNPLib.UPnPDeviceFinder)
                         Activator.CreateInstance(Marshal.GetTypeFromCLSID(new Guid("E2085F28-FEB7-404A-B8E7-E659BDEAAA02")));
-                    var supportsIPv6 = this.upnpDeviceFinder as UPNPLib.IUPnPAddressFamilyControl;
-                    if (supportsIPv6 != null)
+                    var addressFamilyControl = this.upnpDeviceFinder as UPNPLib.IUPnPAddressFamilyControl;
+                    if (addressFamilyControl != null)
                     {
                         // Searches over both IPv4 and IPv6 when the finder supports address-family
                         // control; otherwise its default family is kept.
-                        supportsIPv6.SetAddressFamily((int)UPNPLib.tagUPnPADDRESSFAMILY.UPNP_ADDRESSFAMILY_BOTH);
+                        addressFamilyControl.SetAddressFamily((int)UPNPLib.tagUPnPADDRESSFAMILY.UPNP_ADDRESSFAMILY_BOTH);
                     }
                 }
                 catch (Exception)
@@ -125,8 +125,6 @@ namespace Updater
             // entry, and a null serial makes the dictionary lookup throw.
             lock (this.GetLockObject(serial))
             {
-                string m = upnpDevice.ModelName;
-
                 if (string.IsNullOrEmpty(serial))
                 {
                     // Bad data
