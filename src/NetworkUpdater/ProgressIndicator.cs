@@ -112,7 +112,7 @@ namespace Updater
             // The bar colour is set through a window message because ForeColor alone may not
             // change the drawn bar under visual styles; reading Handle here requires the UI
             // thread, hence the BeginInvoke callers.
-            NativeMethods.SendMessage(progressBar.Handle, PBM_SETBARCOLOR, (IntPtr)0, (IntPtr)(long)DotNetColorToProgressBarColor(newColor));
+            NativeMethods.SendMessage(progressBar.Handle, PBM_SETBARCOLOR, IntPtr.Zero, (IntPtr)(long)DotNetColorToProgressBarColor(newColor));
         }
 
         /// <summary>

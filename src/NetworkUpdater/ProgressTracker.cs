@@ -290,19 +290,19 @@ namespace Updater
                     }
                     // Each sorted key takes the first control with that key not yet taken, so two
                     // controls sharing an address are both kept.
-                    foreach (string identifier in stringsToSort)
+                    foreach (string key in stringsToSort)
                     {
                         foreach (DeviceProgressIndicatorControl control in this.deviceProgressIndicatorControlList)
                         {
                             if (criteria == SortByCriteria.Address)
                             {
-                                if ((control.Address == identifier) && !sortedList.Contains(control))
+                                if ((control.Address == key) && !sortedList.Contains(control))
                                 {
                                     sortedList.Add(control);
                                     break;
                                 }
                             }
-                            else if (control.Identifier == identifier)
+                            else if (control.Identifier == key)
                             {
                                 sortedList.Add(control);
                                 break;
